@@ -4,6 +4,13 @@ namespace PriteTix
 {
 	public static class CSecsCommon
 	{
+		public const int COUNT_MIN_MAX_IGNORE = -1;
+
+		public static class ESType
+		{
+			public const byte EST_DATA = 0;
+		}
+
 		public enum ESecsItemType { ITEM_NONE, ITEM_L, ITEM_BIN, ITEM_BOO, ITEM_A, ITEM_J, ITEM_W, ITEM_I8, ITEM_I1, ITEM_I2, ITEM_I4, ITEM_F8, ITEM_F4, ITEM_U8, ITEM_U1, ITEM_U2, ITEM_U4 };
 
 		internal const byte FORMAT_L = 0;

@@ -3,7 +3,7 @@ namespace PriteTix
 	internal class CUIMTPacket
 	{
 		private const byte PROTOCOL_ID = 0xd1;
-		internal const byte WELVEVO_HEADER_SIZE = 16;
+		internal const byte CUIMT_HEADER_SIZE = 16;
 		internal const ushort SYN = 0x0001;
 		internal const ushort ACK = 0x0002;
 		internal const ushort DAT = 0x0004;
@@ -142,7 +142,7 @@ namespace PriteTix
 
 		internal bool CheckSYNPacket()
 		{
-			if ((m_btData.Length == WELVEVO_HEADER_SIZE) && (SeqNo == 0) && (AckNo == 0) && (GetOptionMSS() > 0) && (GetOptionMSN() > 0))
+			if ((m_btData.Length == CUIMT_HEADER_SIZE) && (SeqNo == 0) && (AckNo == 0) && (GetOptionMSS() > 0) && (GetOptionMSN() > 0))
 				return true;
 			else
 				return false;
@@ -152,7 +152,7 @@ namespace PriteTix
 		{
 			bool bRet = false;
 
-			if ((m_btData[0] == PROTOCOL_ID) && (m_btData.Length >= WELVEVO_HEADER_SIZE) && (m_btData[1] == 0x00))
+			if ((m_btData[0] == PROTOCOL_ID) && (m_btData.Length >= CUIMT_HEADER_SIZE) && (m_btData[1] == 0x00))
 			{
 				if ((CtrlFlags == ACK) ||
 					((0 == (CtrlFlags & ~(DAT | ACK | MST | MEN))) && (DAT == (CtrlFlags & DAT)) && (ACK == (CtrlFlags & ACK)) || (SYN == CtrlFlags) || ((ACK | SYN) == CtrlFlags) || ((FIN | ACK) == CtrlFlags) || ((TST | ACK) == CtrlFlags) || ((PMS | ACK) == CtrlFlags) || ((RST | ACK) == CtrlFlags)))

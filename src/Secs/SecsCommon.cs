@@ -435,7 +435,7 @@ namespace PriteTix
         /// <param name="nMin">最小の数</param>
         /// <param name="nMax">最大の数</param>
         /// <returns>Byte[](値が存在しない場合はnull)</returns>
-        public Byte[] GetItemBIN(int nMin, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
+        public Byte[] GetItemBIN(int nMin = CSecsCommon.COUNT_MIN_MAX_IGNORE, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
         {
             Byte[] abtData = null;
             int nLength;
@@ -500,7 +500,7 @@ namespace PriteTix
         /// <param name="nMin">最小の数</param>
         /// <param name="nMax">最大の数</param>
         /// <returns>Byte[](値が存在しない場合はnull)</returns>
-        public Byte[] GetItemBOO(int nMin, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
+        public Byte[] GetItemBOO(int nMin = CSecsCommon.COUNT_MIN_MAX_IGNORE, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
         {
             Byte[] abtData = null;
             if ( IsItemBOO(nMin, nMax) )
@@ -518,7 +518,7 @@ namespace PriteTix
         /// <param name="nMin">最小の数</param>
         /// <param name="nMax">最大の数</param>
         /// <returns>string(値が存在しない場合はnull)</returns>
-        public string GetItemA(int nMin, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
+        public string GetItemA(int nMin = CSecsCommon.COUNT_MIN_MAX_IGNORE, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
         {
             StringBuilder SB = null;
             if ( IsItemA(nMin, nMax) )
@@ -539,7 +539,7 @@ namespace PriteTix
         /// <param name="nMin">最小の数</param>
         /// <param name="nMax">最大の数</param>
         /// <returns>int[](値が存在しない場合はnull)</returns>
-        public int[] GetItemI(int nMin, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
+        public int[] GetItemI(int nMin = CSecsCommon.COUNT_MIN_MAX_IGNORE, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
         {
             int[] anData = null;
             if ( IsCount(nMin, nMax) )
@@ -589,7 +589,7 @@ namespace PriteTix
         /// <param name="nMin">最小の数</param>
         /// <param name="nMax">最大の数</param>
         /// <returns>int[](値が存在しない場合はnull)</returns>
-        public uint[] GetItemU(int nMin, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
+        public uint[] GetItemU(int nMin = CSecsCommon.COUNT_MIN_MAX_IGNORE, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
         {
             uint[] anData = null;
             if ( IsCount(nMin, nMax) )
@@ -689,7 +689,7 @@ namespace PriteTix
         /// <param name="nMin">最小の数</param>
         /// <param name="nMax">最大の数</param>
         /// <returns>double[](値が存在しない場合はnull)</returns>
-        public double[] GetItemF(int nMin, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
+        public double[] GetItemF(int nMin = CSecsCommon.COUNT_MIN_MAX_IGNORE, int nMax = CSecsCommon.COUNT_MIN_MAX_IGNORE)
         {
             double[] adData = null;
             if ( IsCount(nMin, nMax) )

@@ -732,10 +732,10 @@ namespace PriteTix
             CUIMTPacket cSendPacket = new CUIMTPacket(packet);
             ushort usCtrlFlags = CUIMTPacket.DAT | CUIMTPacket.ACK;
             if (unOffset == 0) {
-                usCtrlFlags |= CUIMTPacket.BEGIN;
+                usCtrlFlags |= CUIMTPacket.MST;
             }
             if (m_unSendMsgSize == unOffset + unPacketSize) {
-                usCtrlFlags |= CUIMTPacket.END;
+                usCtrlFlags |= CUIMTPacket.MEN;
             }
             SetPacket(cSendPacket, usCtrlFlags);
             cSendPacket.SeqNo = usSendSeqNo;
