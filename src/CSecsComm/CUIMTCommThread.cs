@@ -99,6 +99,7 @@ namespace PriteTix
 
             if (m_cSocket == null)
             {
+                m_eOpenState = EUIMTOpenState.EUIMTOpenStateClosed;
                 return EUIMTResult.EUIMTResultOpenErr;
             }
 
