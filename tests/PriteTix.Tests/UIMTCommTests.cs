@@ -33,6 +33,53 @@ namespace PriteTix.Tests
         }
     }
 
+    // 127.0.0.1 で接続した受動側と能動側。Dispose で両方を閉じる
+    internal class CConnectedPair : IDisposable
+    {
+        internal CRecordEvent m_cServerEvent = new CRecordEvent();
+        internal CRecordEvent m_cEvent = new CRecordEvent();
+        internal CUIMTComm m_cServer = new CUIMTComm();
+        internal CUIMTComm m_cClient = new CUIMTComm();
+        internal int m_nHostID;
+        internal int m_nServerHostID;
+
+        internal CConnectedPair(int nMaxSession = 0)
+        {
+            try
+            {
+                OpenServer(0, nMaxSession);
+                m_nHostID = Connect(m_cClient, m_cEvent, "127.0.0.1");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        internal void OpenServer(int nPort, int nMaxSession = 0)
+        {
+            Assert.Equal(EUIMTResult.EUIMTResultNoErr, m_cServer.PassiveOpen(m_cServerEvent, "127.0.0.1", nPort, nMaxSession));
+        }
+
+        // 能動オープンしてサーバへ接続し、両側の OnConnected を待つ
+        internal int Connect(CUIMTComm cClient, CRecordEvent cEvent, string strHost)
+        {
+            int nHostID;
+            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.ActiveOpen(cEvent, "127.0.0.1", 0));
+            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.AddConnectHost(strHost, m_cServer.GetLocalPort(), out nHostID));
+            Assert.Equal(nHostID, CRecordEvent.Take(cEvent.m_cConnected));
+            m_nServerHostID = CRecordEvent.Take(m_cServerEvent.m_cConnected);
+            return nHostID;
+        }
+
+        public void Dispose()
+        {
+            m_cClient.Close();
+            m_cServer.Close();
+        }
+    }
+
     public class UIMTCommTests
     {
         private static byte[] BuildMsg(int nStream, int nFunc, int nWaitBit, uint unSysByte, byte[] abtBody)
@@ -44,176 +91,109 @@ namespace PriteTix.Tests
             return cSend.GetMsgData();
         }
 
-        private static CUIMTComm OpenServer(CRecordEvent cEvent, int nPort = 0, int nMaxSession = 0)
-        {
-            CUIMTComm cServer = new CUIMTComm();
-            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cServer.PassiveOpen(cEvent, "127.0.0.1", nPort, nMaxSession));
-            return cServer;
-        }
-
-        // 能動オープンして接続し、両側の OnConnected を待つ
-        private static CUIMTComm Connect(CRecordEvent cEvent, CUIMTComm cServer, CRecordEvent cServerEvent, out int nHostID, out int nServerHostID, string strHost = "127.0.0.1")
-        {
-            CUIMTComm cClient = new CUIMTComm();
-            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.ActiveOpen(cEvent, "127.0.0.1", 0));
-            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.AddConnectHost(strHost, cServer.GetLocalPort(), out nHostID));
-            Assert.Equal(nHostID, CRecordEvent.Take(cEvent.m_cConnected));
-            nServerHostID = CRecordEvent.Take(cServerEvent.m_cConnected);
-            return cClient;
-        }
-
         [Fact]
         public void ConnectsByAddressAndByName()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent1 = new CRecordEvent(), cEvent2 = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient1 = null, cClient2 = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID1, nServerHostID2;
-                cClient1 = Connect(cEvent1, cServer, cServerEvent, out nHostID, out nServerHostID1);
-                cClient2 = Connect(cEvent2, cServer, cServerEvent, out nHostID, out nServerHostID2, "localhost");
-                Assert.NotEqual(nServerHostID1, nServerHostID2);
-            }
-            finally
-            {
-                cClient1?.Close(); cClient2?.Close(); cServer.Close();
+                CUIMTComm cClient2 = new CUIMTComm();
+                try
+                {
+                    int nServerHostID1 = cPair.m_nServerHostID;
+                    cPair.Connect(cClient2, new CRecordEvent(), "localhost");
+                    Assert.NotEqual(nServerHostID1, cPair.m_nServerHostID);
+                }
+                finally
+                {
+                    cClient2.Close();
+                }
             }
         }
 
         [Fact]
         public void SendsAndAnswersBothWays()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID;
-                cClient = Connect(cEvent, cServer, cServerEvent, out nHostID, out nServerHostID);
-
                 byte[] abtS1F1 = BuildMsg(1, 1, 1, 0x11, null);
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.SendMsg(nHostID, abtS1F1, 7));
-                byte[] abtRecv = CRecordEvent.Take(cServerEvent.m_cReceived);
+                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cClient.SendMsg(cPair.m_nHostID, abtS1F1, 7));
+                byte[] abtRecv = CRecordEvent.Take(cPair.m_cServerEvent.m_cReceived);
                 Assert.Equal(abtS1F1, abtRecv);
                 CSecsRecvMsg cRecv = new CSecsRecvMsg(ref abtRecv);
                 Assert.Equal("S1F1", cRecv.GetStreamFunction());
-                Assert.Equal(7u, CRecordEvent.Take(cEvent.m_cSendCompleted));
+                Assert.Equal(7u, CRecordEvent.Take(cPair.m_cEvent.m_cSendCompleted));
 
                 byte[] abtS1F2 = BuildMsg(1, 2, 0, cRecv.SysBytes, new byte[] { 1, 2, 3 });
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cServer.SendMsg(nServerHostID, abtS1F2, 8));
-                Assert.Equal(abtS1F2, CRecordEvent.Take(cEvent.m_cReceived));
-                Assert.Equal(8u, CRecordEvent.Take(cServerEvent.m_cSendCompleted));
-            }
-            finally
-            {
-                cClient?.Close(); cServer.Close();
+                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cServer.SendMsg(cPair.m_nServerHostID, abtS1F2, 8));
+                Assert.Equal(abtS1F2, CRecordEvent.Take(cPair.m_cEvent.m_cReceived));
+                Assert.Equal(8u, CRecordEvent.Take(cPair.m_cServerEvent.m_cSendCompleted));
             }
         }
 
         [Fact]
         public void MessageLargerThanWindowArrivesWhole()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID;
-                cClient = Connect(cEvent, cServer, cServerEvent, out nHostID, out nServerHostID);
-
                 byte[] abtBody = new byte[200000];
                 new Random(3).NextBytes(abtBody);
                 byte[] abtMsg = BuildMsg(6, 11, 0, 1, abtBody);
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.SendMsg(nHostID, abtMsg, 1));
-                Assert.Equal(abtMsg, CRecordEvent.Take(cServerEvent.m_cReceived));
-                Assert.Equal(1u, CRecordEvent.Take(cEvent.m_cSendCompleted));
-            }
-            finally
-            {
-                cClient?.Close(); cServer.Close();
+                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cClient.SendMsg(cPair.m_nHostID, abtMsg, 1));
+                Assert.Equal(abtMsg, CRecordEvent.Take(cPair.m_cServerEvent.m_cReceived));
+                Assert.Equal(1u, CRecordEvent.Take(cPair.m_cEvent.m_cSendCompleted));
             }
         }
 
         [Fact]
         public void CloseDisconnectsBothSidesAndReopens()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID;
-                cClient = Connect(cEvent, cServer, cServerEvent, out nHostID, out nServerHostID);
+                cPair.m_cClient.Close();
+                Assert.Equal(cPair.m_nHostID, CRecordEvent.Take(cPair.m_cEvent.m_cDisconnected));
+                Assert.Equal(cPair.m_nServerHostID, CRecordEvent.Take(cPair.m_cServerEvent.m_cDisconnected));
+                Assert.False(cPair.m_cClient.IsOpened());
 
-                cClient.Close();
-                Assert.Equal(nHostID, CRecordEvent.Take(cEvent.m_cDisconnected));
-                Assert.Equal(nServerHostID, CRecordEvent.Take(cServerEvent.m_cDisconnected));
-                Assert.False(cClient.IsOpened());
-
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.ActiveOpen(cEvent, "127.0.0.1", 0));
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.AddConnectHost("127.0.0.1", cServer.GetLocalPort(), out nHostID));
-                Assert.Equal(nHostID, CRecordEvent.Take(cEvent.m_cConnected));
-                CRecordEvent.Take(cServerEvent.m_cConnected);
-            }
-            finally
-            {
-                cClient?.Close(); cServer.Close();
+                cPair.Connect(cPair.m_cClient, cPair.m_cEvent, "127.0.0.1");
             }
         }
 
         [Fact]
         public void ClientReconnectsToNewServerOnSamePort()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID;
-                cClient = Connect(cEvent, cServer, cServerEvent, out nHostID, out nServerHostID);
-                cClient.SetReconnectionTime(300);
-                cClient.SetResponseTimeout(200);
-                int nPort = cServer.GetLocalPort();
+                cPair.m_cClient.SetReconnectionTime(300);
+                cPair.m_cClient.SetResponseTimeout(200);
+                int nPort = cPair.m_cServer.GetLocalPort();
 
-                cServer.Close();
-                Assert.Equal(nHostID, CRecordEvent.Take(cEvent.m_cDisconnected));
+                cPair.m_cServer.Close();
+                Assert.Equal(cPair.m_nHostID, CRecordEvent.Take(cPair.m_cEvent.m_cDisconnected));
 
-                cServer = OpenServer(cServerEvent, nPort);
-                Assert.Equal(nHostID, CRecordEvent.Take(cEvent.m_cConnected));
-                CRecordEvent.Take(cServerEvent.m_cConnected);
-            }
-            finally
-            {
-                cClient?.Close(); cServer.Close();
+                cPair.m_cServer = new CUIMTComm();
+                cPair.OpenServer(nPort);
+                Assert.Equal(cPair.m_nHostID, CRecordEvent.Take(cPair.m_cEvent.m_cConnected));
+                CRecordEvent.Take(cPair.m_cServerEvent.m_cConnected);
             }
         }
 
         [Fact]
         public void RemoveConnectHostDisconnectsOnce()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID;
-                cClient = Connect(cEvent, cServer, cServerEvent, out nHostID, out nServerHostID);
-
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.RemoveConnectHost(nHostID));
-                Assert.Equal(nServerHostID, CRecordEvent.Take(cServerEvent.m_cDisconnected));
-                Assert.Equal(EUIMTResult.EUIMTResultInvalidHostID, cClient.RemoveConnectHost(nHostID));
-            }
-            finally
-            {
-                cClient?.Close(); cServer.Close();
+                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cClient.RemoveConnectHost(cPair.m_nHostID));
+                Assert.Equal(cPair.m_nServerHostID, CRecordEvent.Take(cPair.m_cServerEvent.m_cDisconnected));
+                Assert.Equal(EUIMTResult.EUIMTResultInvalidHostID, cPair.m_cClient.RemoveConnectHost(cPair.m_nHostID));
             }
         }
 
         [Fact]
         public void LinkTestKeepsIdleSessionConnected()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent), cClient = null;
-            try
+            using (CConnectedPair cPair = new CConnectedPair())
             {
-                int nHostID, nServerHostID;
-                cClient = Connect(cEvent, cServer, cServerEvent, out nHostID, out nServerHostID);
-                foreach (CUIMTComm cComm in new CUIMTComm[] { cServer, cClient })
+                foreach (CUIMTComm cComm in new CUIMTComm[] { cPair.m_cServer, cPair.m_cClient })
                 {
                     cComm.SetLinktestTime(200);
                     cComm.SetResponseTimeout(300);
@@ -221,37 +201,34 @@ namespace PriteTix.Tests
                 }
 
                 int nDisconnected;
-                Assert.False(cEvent.m_cDisconnected.TryTake(out nDisconnected, 2000));
-                Assert.Empty(cServerEvent.m_cDisconnected);
+                Assert.False(cPair.m_cEvent.m_cDisconnected.TryTake(out nDisconnected, 2000));
+                Assert.Empty(cPair.m_cServerEvent.m_cDisconnected);
 
                 byte[] abtMsg = BuildMsg(1, 1, 1, 2, null);
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.SendMsg(nHostID, abtMsg, 2));
-                Assert.Equal(abtMsg, CRecordEvent.Take(cServerEvent.m_cReceived));
-            }
-            finally
-            {
-                cClient?.Close(); cServer.Close();
+                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cClient.SendMsg(cPair.m_nHostID, abtMsg, 2));
+                Assert.Equal(abtMsg, CRecordEvent.Take(cPair.m_cServerEvent.m_cReceived));
             }
         }
 
         [Fact]
         public void PassiveOpenAcceptsNoMoreThanMaxSessions()
         {
-            CRecordEvent cServerEvent = new CRecordEvent(), cEvent1 = new CRecordEvent(), cEvent2 = new CRecordEvent();
-            CUIMTComm cServer = OpenServer(cServerEvent, 0, 1), cClient1 = null, cClient2 = new CUIMTComm();
-            try
+            using (CConnectedPair cPair = new CConnectedPair(1))
             {
-                int nHostID, nServerHostID;
-                cClient1 = Connect(cEvent1, cServer, cServerEvent, out nHostID, out nServerHostID);
-
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient2.ActiveOpen(cEvent2, "127.0.0.1", 0));
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient2.AddConnectHost("127.0.0.1", cServer.GetLocalPort(), out nHostID));
-                Assert.False(cEvent2.m_cConnected.TryTake(out nHostID, 1500));
-                Assert.Empty(cServerEvent.m_cConnected);
-            }
-            finally
-            {
-                cClient1?.Close(); cClient2.Close(); cServer.Close();
+                CRecordEvent cEvent2 = new CRecordEvent();
+                CUIMTComm cClient2 = new CUIMTComm();
+                try
+                {
+                    int nHostID;
+                    Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient2.ActiveOpen(cEvent2, "127.0.0.1", 0));
+                    Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient2.AddConnectHost("127.0.0.1", cPair.m_cServer.GetLocalPort(), out nHostID));
+                    Assert.False(cEvent2.m_cConnected.TryTake(out nHostID, 1500));
+                    Assert.Empty(cPair.m_cServerEvent.m_cConnected);
+                }
+                finally
+                {
+                    cClient2.Close();
+                }
             }
         }
 
