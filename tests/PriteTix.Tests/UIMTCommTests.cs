@@ -193,15 +193,11 @@ namespace PriteTix.Tests
         {
             using (CConnectedPair cPair = new CConnectedPair())
             {
-                foreach (CUIMTComm cComm in new CUIMTComm[] { cPair.m_cServer, cPair.m_cClient })
-                {
-                    cComm.SetLinktestTime(200);
-                    cComm.SetResponseTimeout(300);
-                    cComm.SetRetryCount(1);
-                }
+                // 能動側だけが短いリンクテストを送る。受動側の応答が無ければ、既定の応答タイムアウト (1000ms) と再送で切断される
+                cPair.m_cClient.SetLinktestTime(200);
 
                 int nDisconnected;
-                Assert.False(cPair.m_cEvent.m_cDisconnected.TryTake(out nDisconnected, 2000));
+                Assert.False(cPair.m_cEvent.m_cDisconnected.TryTake(out nDisconnected, 2500));
                 Assert.Empty(cPair.m_cServerEvent.m_cDisconnected);
 
                 byte[] abtMsg = BuildMsg(1, 1, 1, 2, null);
