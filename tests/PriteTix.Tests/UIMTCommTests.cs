@@ -73,6 +73,19 @@ namespace PriteTix.Tests
             return nHostID;
         }
 
+        // 送信し、相手が同じバイト列を受け取り、送信側に OnSendCompleted が来ることを確かめる
+        internal byte[] SendAndTake(bool bFromClient, byte[] abtMsg, uint unMsgID)
+        {
+            CUIMTComm cFrom = bFromClient ? m_cClient : m_cServer;
+            CRecordEvent cFromEvent = bFromClient ? m_cEvent : m_cServerEvent;
+            CRecordEvent cToEvent = bFromClient ? m_cServerEvent : m_cEvent;
+            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cFrom.SendMsg(bFromClient ? m_nHostID : m_nServerHostID, abtMsg, unMsgID));
+            byte[] abtRecv = CRecordEvent.Take(cToEvent.m_cReceived);
+            Assert.Equal(abtMsg, abtRecv);
+            Assert.Equal(unMsgID, CRecordEvent.Take(cFromEvent.m_cSendCompleted));
+            return abtRecv;
+        }
+
         public void Dispose()
         {
             m_cClient.Close();
@@ -115,18 +128,11 @@ namespace PriteTix.Tests
         {
             using (CConnectedPair cPair = new CConnectedPair())
             {
-                byte[] abtS1F1 = BuildMsg(1, 1, 1, 0x11, null);
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cClient.SendMsg(cPair.m_nHostID, abtS1F1, 7));
-                byte[] abtRecv = CRecordEvent.Take(cPair.m_cServerEvent.m_cReceived);
-                Assert.Equal(abtS1F1, abtRecv);
+                byte[] abtRecv = cPair.SendAndTake(true, BuildMsg(1, 1, 1, 0x11, null), 7);
                 CSecsRecvMsg cRecv = new CSecsRecvMsg(ref abtRecv);
                 Assert.Equal("S1F1", cRecv.GetStreamFunction());
-                Assert.Equal(7u, CRecordEvent.Take(cPair.m_cEvent.m_cSendCompleted));
 
-                byte[] abtS1F2 = BuildMsg(1, 2, 0, cRecv.SysBytes, new byte[] { 1, 2, 3 });
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cServer.SendMsg(cPair.m_nServerHostID, abtS1F2, 8));
-                Assert.Equal(abtS1F2, CRecordEvent.Take(cPair.m_cEvent.m_cReceived));
-                Assert.Equal(8u, CRecordEvent.Take(cPair.m_cServerEvent.m_cSendCompleted));
+                cPair.SendAndTake(false, BuildMsg(1, 2, 0, cRecv.SysBytes, new byte[] { 1, 2, 3 }), 8);
             }
         }
 
@@ -137,10 +143,7 @@ namespace PriteTix.Tests
             {
                 byte[] abtBody = new byte[200000];
                 new Random(3).NextBytes(abtBody);
-                byte[] abtMsg = BuildMsg(6, 11, 0, 1, abtBody);
-                Assert.Equal(EUIMTResult.EUIMTResultNoErr, cPair.m_cClient.SendMsg(cPair.m_nHostID, abtMsg, 1));
-                Assert.Equal(abtMsg, CRecordEvent.Take(cPair.m_cServerEvent.m_cReceived));
-                Assert.Equal(1u, CRecordEvent.Take(cPair.m_cEvent.m_cSendCompleted));
+                cPair.SendAndTake(true, BuildMsg(6, 11, 0, 1, abtBody), 1);
             }
         }
 
