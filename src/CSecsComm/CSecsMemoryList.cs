@@ -77,7 +77,7 @@ namespace PriteTix
 
                 Int32 nWriteSize = m_cTail.WriteFromFile(binReader, nSize);
 
-                if (nWriteSize > 0)
+                if (nWriteSize >= 0)
                 {
                     m_nLength += nWriteSize;
 

@@ -91,6 +91,7 @@ namespace PriteTix.Tests
                 byte[] abtData = new byte[100000];
                 new Random(2).NextBytes(abtData);
                 File.WriteAllBytes(strIn, abtData);
+                File.SetAttributes(strIn, FileAttributes.ReadOnly);
 
                 CSecsSendMsg cSend = new CSecsSendMsg(7, 3);
                 cSend.AddItemL(2);
@@ -108,8 +109,35 @@ namespace PriteTix.Tests
             }
             finally
             {
+                File.SetAttributes(strIn, FileAttributes.Normal);
                 File.Delete(strIn);
                 File.Delete(strOut);
+            }
+        }
+
+        [Fact]
+        public void FileBinAfterFullFirstBlockIsAdded()
+        {
+            string strIn = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(strIn, new byte[] { 1, 2, 3 });
+
+                // ヘッダ 14 + L 2 + BIN 3+65529 + ファイルの BIN ヘッダ 2 で最初のブロック (14 + 65536) がちょうど埋まる
+                CSecsSendMsg cSend = new CSecsSendMsg(7, 3);
+                cSend.AddItemL(2);
+                cSend.AddItemBINn(new byte[65529]);
+                Assert.True(cSend.AddItemFileBIN(strIn));
+
+                CSecsRecvMsg cRecv = RoundTrip(cSend);
+                Assert.True(cRecv.CheckFormat());
+                Assert.True(cRecv.Next());
+                Assert.True(cRecv.Next());
+                Assert.Equal(new byte[] { 1, 2, 3 }, cRecv.GetItemBIN());
+            }
+            finally
+            {
+                File.Delete(strIn);
             }
         }
 

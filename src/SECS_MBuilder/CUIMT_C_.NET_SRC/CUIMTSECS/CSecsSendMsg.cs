@@ -89,7 +89,7 @@ namespace PriteTix
             try
             {
                 //ファイル読み込み//
-                using (System.IO.FileStream scFileStream = new System.IO.FileStream(strFilePath, System.IO.FileMode.Open))
+                using (System.IO.FileStream scFileStream = new System.IO.FileStream(strFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     //リーダー//
                     using (System.IO.BinaryReader scReader = new System.IO.BinaryReader(scFileStream))
