@@ -41,8 +41,10 @@ namespace PriteTix
             try
             {
                 string strText = string.Format("Exception Error:{0} Text:{1} StackTrace:{2}", cException.Message, strOptionText, cException.StackTrace);
-                EventLog cLog = new EventLog(strLog, strComputerName, strSource);
-                cLog.WriteEntry(strText, EventLogEntryType.Error);
+                using (EventLog cLog = new EventLog(strLog, strComputerName, strSource))
+                {
+                    cLog.WriteEntry(strText, EventLogEntryType.Error);
+                }
             }
             catch 
             {
@@ -58,8 +60,10 @@ namespace PriteTix
         {
             try
             {
-                EventLog cLog = new EventLog(strLog, strComputerName, strSource);
-                cLog.WriteEntry(strLogText, EventLogEntryType.Error);
+                using (EventLog cLog = new EventLog(strLog, strComputerName, strSource))
+                {
+                    cLog.WriteEntry(strLogText, EventLogEntryType.Error);
+                }
             }
             catch
             {

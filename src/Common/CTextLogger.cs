@@ -77,20 +77,22 @@ namespace PriteTix
         public static void WriteTextLog(string [] astrLog)
         {
             string strNow;
+            Queue cLogQueue = m_cLogQueue;          // StopTextLogger が null にしても使えるよう保持
+            AutoResetEvent cEvent = m_cEvent;
 
-            if(m_cThread != null && m_cLogQueue != null && m_cEvent != null)
+            if(m_cThread != null && cLogQueue != null && cEvent != null)
             {
                 strNow = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
-                lock (m_cLogQueue.SyncRoot)
+                lock (cLogQueue.SyncRoot)
                 {
                     for (int i = 0, n = astrLog.Length; i < n; i++)
                     {
-                        m_cLogQueue.Enqueue(string.Format("{0}  {1}", strNow, astrLog[i]));
+                        cLogQueue.Enqueue(string.Format("{0}  {1}", strNow, astrLog[i]));
                         strNow = new string(' ', strNow.Length);
                     }
                 }
-                m_cEvent.Set();
+                cEvent.Set();
             }
             return;
         }
@@ -102,16 +104,18 @@ namespace PriteTix
         public static void WriteTextLog(string strLog)
         {
             string strNow;
+            Queue cLogQueue = m_cLogQueue;          // StopTextLogger が null にしても使えるよう保持
+            AutoResetEvent cEvent = m_cEvent;
 
-            if (m_cThread != null && m_cLogQueue != null && m_cEvent != null)
+            if (m_cThread != null && cLogQueue != null && cEvent != null)
             {
                 strNow = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
-                lock (m_cLogQueue.SyncRoot)
+                lock (cLogQueue.SyncRoot)
                 {
-                    m_cLogQueue.Enqueue(string.Format("{0}  {1}", strNow, strLog));
+                    cLogQueue.Enqueue(string.Format("{0}  {1}", strNow, strLog));
                 }
-                m_cEvent.Set();
+                cEvent.Set();
             }
             return;
         }
