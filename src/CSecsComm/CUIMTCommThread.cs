@@ -147,7 +147,7 @@ namespace PriteTix
 
         private void ReceiveCallback(IAsyncResult cResult)
         {
-            if (m_cThread != null)
+            if (IsOpened())
             {
                 lock (m_cReceiveQueue.SyncRoot)
                 {
@@ -166,7 +166,13 @@ namespace PriteTix
                     }
                 }
 
-                m_cSocket.BeginReceive(new AsyncCallback(ReceiveCallback), m_cSocket);
+                try
+                {
+                    m_cSocket.BeginReceive(new AsyncCallback(ReceiveCallback), m_cSocket);
+                }
+                catch
+                {
+                }
                 m_cEvent.Set();
             }
         }

@@ -104,6 +104,29 @@ namespace PriteTix.Tests
             return cSend.GetMsgData();
         }
 
+        // 別の相手が nPort へデータグラムを送り続けている間に aAction を行う
+        private static void SendWhile(int nPort, Action aAction)
+        {
+            using (UdpClient cPeer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                int nSent = 0;
+                IPEndPoint cTo = new IPEndPoint(IPAddress.Loopback, nPort);
+                byte[] abtData = new byte[16];
+                Thread cSender = new Thread(() =>
+                {
+                    for (int i = 1; i <= 20000; i++)
+                    {
+                        cPeer.Send(abtData, abtData.Length, cTo);
+                        Volatile.Write(ref nSent, i);
+                    }
+                });
+                cSender.Start();
+                SpinWait.SpinUntil(() => Volatile.Read(ref nSent) >= 2000);
+                aAction();
+                cSender.Join();
+            }
+        }
+
         [Fact]
         public void ConnectsByAddressAndByName()
         {
@@ -174,7 +197,8 @@ namespace PriteTix.Tests
                 Assert.Equal(cPair.m_nHostID, CRecordEvent.Take(cPair.m_cEvent.m_cDisconnected));
 
                 cPair.m_cServer = new CUIMTComm();
-                cPair.OpenServer(nPort);
+                // 開く途中に別の相手から届いたデータグラムで受信が止まらない
+                SendWhile(nPort, () => cPair.OpenServer(nPort));
                 Assert.Equal(cPair.m_nHostID, CRecordEvent.Take(cPair.m_cEvent.m_cConnected));
                 CRecordEvent.Take(cPair.m_cServerEvent.m_cConnected);
             }
