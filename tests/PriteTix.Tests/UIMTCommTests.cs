@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using PriteTix;
 using Xunit;
 
@@ -304,6 +305,19 @@ namespace PriteTix.Tests
             {
                 cClient.Close(); cServer.Close(); cSilent.Close();
             }
+        }
+
+        [Fact]
+        public void SocketSendErrorDoesNotHang()
+        {
+            // ポート 0 へはソケットが送信を拒む。再送し続けずにシステムエラーとして終わる
+            CRecordEvent cEvent = new CRecordEvent();
+            CUIMTComm cClient = new CUIMTComm();
+            Assert.Equal(EUIMTResult.EUIMTResultNoErr, cClient.ActiveOpen(cEvent, "127.0.0.1", 0));
+            Task<EUIMTResult> cAdd = Task.Run(() => cClient.AddConnectHost("127.0.0.1", 0, out int nHostID));
+            Assert.True(cAdd.Wait(5000), "AddConnectHost did not return");
+            Assert.Empty(cEvent.m_cConnected);
+            cClient.Close();
         }
     }
 }

@@ -767,7 +767,7 @@ namespace PriteTix
                     nSendSize = m_cSocket.Send(abtData, nSize, m_IPEndPoint);
                 } catch(Exception objException) {
                     CDebugLog.EntryExceptionLog(objException, "");
-                    nSendSize = 0;
+                    nSendSize = -1;
                 }
                 if(nSendSize == nSize) {
                     m_nSendLastTime = Environment.TickCount;
