@@ -172,6 +172,17 @@ namespace PriteTix.Tests
         }
 
         [Fact]
+        public void MessageOfMoreThan32767SegmentsArrivesWhole()
+        {
+            // 1400 バイトのセグメントで 32768 個を超える電文。止まった通信スレッドでは Close が戻らないため、届いた時だけ閉じる
+            CConnectedPair cPair = new CConnectedPair();
+            byte[] abtMsg = new byte[1400 * 32768 + 1];
+            new Random(4).NextBytes(abtMsg);
+            cPair.SendAndTake(true, abtMsg, 1);
+            cPair.Dispose();
+        }
+
+        [Fact]
         public void CloseDisconnectsBothSidesAndReopens()
         {
             using (CConnectedPair cPair = new CConnectedPair())

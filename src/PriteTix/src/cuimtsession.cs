@@ -725,7 +725,8 @@ namespace PriteTix
             uint unOffset;
             uint unPacketSize;
 
-            unOffset = (uint)((short)(usSendSeqNo - m_usSendWindSeqNo) * m_usMSS);
+            //送信済みセグメント数から未確認分を戻った位置（32767 セグメントを超えても正しい）
+            unOffset = (uint)((m_unSendedMsgSize + m_usMSS - 1) / m_usMSS - (ushort)(m_usSeqNo - usSendSeqNo)) * m_usMSS;
             m_bLinktestReq = false;
             byte[] packet = m_cSendMsg.GetPacket(unOffset, m_usMSS);
             unPacketSize = (uint)packet.Length - CUIMTPacket.CUIMT_HEADER_SIZE;
