@@ -152,7 +152,7 @@ namespace PriteTix
 		{
 			bool bRet = false;
 
-			if ((m_btData[0] == PROTOCOL_ID) && (m_btData.Length >= CUIMT_HEADER_SIZE) && (m_btData[1] == 0x00))
+			if ((m_btData.Length >= CUIMT_HEADER_SIZE) && (m_btData[0] == PROTOCOL_ID) && (m_btData[1] == 0x00))
 			{
 				if ((CtrlFlags == ACK) ||
 					((0 == (CtrlFlags & ~(DAT | ACK | MST | MEN))) && (DAT == (CtrlFlags & DAT)) && (ACK == (CtrlFlags & ACK)) || (SYN == CtrlFlags) || ((ACK | SYN) == CtrlFlags) || ((FIN | ACK) == CtrlFlags) || ((TST | ACK) == CtrlFlags) || ((PMS | ACK) == CtrlFlags) || ((RST | ACK) == CtrlFlags)))

@@ -384,6 +384,7 @@ namespace PriteTix
             catch (Exception ex)
             {
                 CDebugLog.EntryExceptionLog(ex, "");
+                eResult = EUIMTResult.EUIMTResultSysErr;
             }
 
             return eResult;

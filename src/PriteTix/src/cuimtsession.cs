@@ -266,7 +266,7 @@ namespace PriteTix
                     if (m_cSendMsg.IsLoaded()) {
                         if (m_usSeqNo == m_usRespAckNo) {
                             m_bSendRetring = false;
-                            for (int i = 0; (i < m_usMSN) && (m_unSendMsgSize != m_unSendedMsgSize); i++) {
+                            for (int i = 0; (i < m_usRemoteMSN) && (m_unSendMsgSize != m_unSendedMsgSize); i++) {
                                 if (!SendPacketDat(m_usSeqNo, false)) {
                                     break;
                                 }
@@ -443,6 +443,7 @@ namespace PriteTix
             sSeqNo = (short)(m_usSeqNo - cPacket.AckNo);
             if (!cPacket.IsCtrlACK() || sSeqNo<0 || ( !cPacket.IsCtrlDAT() && nDataSize > 0 )) {
                 GotoReset(cPacket);
+                return;
             }
 
             if (cPacket.IsCtrlFIN()) {
@@ -485,7 +486,11 @@ namespace PriteTix
                             }
                             m_unRecvMsgSize = cPacket.GetOptionMsgSize();
                             m_unRecvedMsgSize = 0;
-                            m_abtRecvMsg = new byte[m_unRecvMsgSize];
+                            try {
+                                m_abtRecvMsg = new byte[m_unRecvMsgSize];
+                            } catch(Exception objException) {
+                                CDebugLog.EntryExceptionLog(objException, "");
+                            }
                             if (m_abtRecvMsg == null) {
                                 GotoReset();
                                 return;
