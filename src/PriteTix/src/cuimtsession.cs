@@ -63,8 +63,6 @@ namespace PriteTix
         private uint m_unSendMsgSize;
         //送信済みメッセージのサイズ
         private uint m_unSendedMsgSize;
-        //送信中メッセージのシーケンス番号
-        private ushort m_usSendWindSeqNo;
         //送信中メッセージの再送中（送信済み含む）
         private bool m_bSendRetring;
         //リンクテスト要求済み
@@ -285,7 +283,6 @@ namespace PriteTix
                     } else if (m_cSendMsg.LoadMsg()) {
                         m_unSendMsgSize = m_cSendMsg.GetMsgSize();
                         m_unSendedMsgSize = 0;
-                        m_usSendWindSeqNo = m_usSeqNo;
                         m_bSendRetring = false;
                         for (int i = 0; (i < m_usRemoteMSN) && (m_unSendMsgSize > m_unSendedMsgSize); i++) {
                             if (!SendPacketDat(m_usSeqNo, false)) {
