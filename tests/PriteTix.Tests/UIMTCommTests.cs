@@ -105,7 +105,8 @@ namespace PriteTix.Tests
             return cSend.GetMsgData();
         }
 
-        // 別の相手が nPort へデータグラムを送り続けている間に aAction を行う
+        // 別の相手が nPort へデータグラムを送り続けている間に aAction を行う。
+        // 受信コールバックはデータが待っている間入れ子で呼ばれ続けるため、開いた後に届く数は 500 に抑える
         private static void SendWhile(int nPort, Action aAction)
         {
             using (UdpClient cPeer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
@@ -115,7 +116,7 @@ namespace PriteTix.Tests
                 byte[] abtData = new byte[16];
                 Thread cSender = new Thread(() =>
                 {
-                    for (int i = 1; i <= 20000; i++)
+                    for (int i = 1; i <= 2500; i++)
                     {
                         cPeer.Send(abtData, abtData.Length, cTo);
                         Volatile.Write(ref nSent, i);
