@@ -115,7 +115,7 @@ namespace PriteTix
             return (!IsAllocError());
         }
 
-        internal Boolean Deflag()
+        internal Boolean Defrag()
         {
             Boolean bResult = false;
 

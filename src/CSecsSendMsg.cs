@@ -787,7 +787,7 @@ namespace PriteTix
             {
                 bResult = true;
             }
-            else if (!m_cMemory.IsAllocError() && m_cMemory.Deflag())
+            else if (!m_cMemory.IsAllocError() && m_cMemory.Defrag())
             {
                 //電文のバイナリデータを保存//
                 m_abtMsg = m_cMemory.GetTopPtr();

@@ -470,8 +470,8 @@ namespace PriteTix
 
         private void PacketReceived(CReceivedData cReceiveData)
         {
-            CUIMTPacket cWELVEVOPacket = new CUIMTPacket(cReceiveData.ReceivedData);
-            if (!cWELVEVOPacket.CheckPacket())
+            CUIMTPacket cPacket = new CUIMTPacket(cReceiveData.ReceivedData);
+            if (!cPacket.CheckPacket())
             {
                 return;
             }
@@ -485,18 +485,18 @@ namespace PriteTix
                 {
                     if (
                         (IsPassiveOpened()) &&
-                        (cWELVEVOPacket.CtrlFlags == 1) &&
-                        (cWELVEVOPacket.CheckSYNPacket()) &&
+                        (cPacket.CtrlFlags == 1) &&
+                        (cPacket.CheckSYNPacket()) &&
                         (m_cSessionMgr.CanAdd())
                         ) 
                     {
                         cSession = m_cSessionMgr.Create(m_cSocket, cReceiveData.SenderEndPoint);
-                        cSession.PassiveOpen(cWELVEVOPacket);
+                        cSession.PassiveOpen(cPacket);
                     }
                 }
                 else
                 {
-                    cSession.OnPacketReceived(cWELVEVOPacket, cReceiveData.ReceivedData.Length);
+                    cSession.OnPacketReceived(cPacket, cReceiveData.ReceivedData.Length);
                 }
             }
         }
