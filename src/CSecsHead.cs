@@ -122,7 +122,7 @@ namespace PriteTix
             get
             {
                 return (uint)(
-                    ((uint)m_abtMsgData[SECS_HEADER_LENGTH] << 24) |
+                    ((uint)m_abtMsgData[10] << 24) |
                     ((uint)m_abtMsgData[11] << 16) |
                     ((uint)m_abtMsgData[12] << 8) |
                     ((uint)m_abtMsgData[13]));
@@ -130,7 +130,7 @@ namespace PriteTix
 
             set
             {
-                m_abtMsgData[SECS_HEADER_LENGTH] = (byte)((value >> 24) & 0xFF);
+                m_abtMsgData[10] = (byte)((value >> 24) & 0xFF);
                 m_abtMsgData[11] = (byte)((value >> 16) & 0xFF);
                 m_abtMsgData[12] = (byte)((value >> 8) & 0xFF);
                 m_abtMsgData[13] = (byte)((value) & 0xFF);

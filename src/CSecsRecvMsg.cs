@@ -35,7 +35,7 @@ namespace PriteTix
             m_nCurIndex = 14;
             m_eCurType = CSecsCommon.ESecsItemType.ITEM_NONE;
             m_nCurCount = 0;
-            m_nDataLength = (int)this.Length - 10;
+            m_nDataLength = (int)this.Length - SECS_HEADER_LENGTH;
             m_nRemainLength = m_nDataLength;
 
             return Next();

@@ -30,7 +30,7 @@ namespace PriteTix
 
             //ヘッダ作成＆登録//
             CSecsHead cHead = new CSecsHead();
-            cHead.Length = 10;
+            cHead.Length = CSecsHead.SECS_HEADER_LENGTH;
             cHead.Stream = (byte)nStream;
             cHead.WaitBit = nWaitBit == 0 ? false : true;
             cHead.Function = (byte)nFunc;

@@ -485,7 +485,7 @@ namespace PriteTix
                 {
                     if (
                         (IsPassiveOpened()) &&
-                        (cPacket.CtrlFlags == 1) &&
+                        (cPacket.CtrlFlags == CUIMTPacket.SYN) &&
                         (cPacket.CheckSYNPacket()) &&
                         (m_cSessionMgr.CanAdd())
                         ) 

@@ -18,7 +18,7 @@ namespace PriteTix
 
 		internal CUIMTPacket()
 		{
-			m_btData = new byte[16];
+			m_btData = new byte[CUIMT_HEADER_SIZE];
 		}
 
 		internal CUIMTPacket(byte[] abtData)

@@ -365,7 +365,7 @@ namespace PriteTix
                 GotoClosed(false);
             }
 
-            nDataSize -= 16;
+            nDataSize -= CUIMTPacket.CUIMT_HEADER_SIZE;
             m_nRecvLastTime = Environment.TickCount;
             m_bLinktestReq = false;
 
@@ -512,7 +512,7 @@ namespace PriteTix
                                     m_aunRecvWindMap[nRecvedMapIndex] |= unRecvedBit;
                                     abtRecevedData = cPacket.ShowRawData();
                                     for(int i = 0; i < nDataSize; i++) {
-                                        m_abtRecvMsg[unRecvedSize + i] = abtRecevedData[16 + i];
+                                        m_abtRecvMsg[unRecvedSize + i] = abtRecevedData[CUIMTPacket.CUIMT_HEADER_SIZE + i];
                                     }
                                     for (nRecvedIndex = (short)(m_usAckNo - m_usRecvWindSeqNo); nRecvedIndex < m_usMSN && (m_aunRecvWindMap[nRecvedIndex / 32] & (1 << nRecvedIndex % 32)) != 0; nRecvedIndex++);
                                     m_usAckNo = (ushort)(m_usRecvWindSeqNo + nRecvedIndex);
