@@ -18,11 +18,11 @@ namespace PriteTix
 
         public uint Length
         {
-            get { return (uint)(
+            get { return (
                 ((uint)m_abtMsgData[0] << 24) |
                 ((uint)m_abtMsgData[1] << 16) |
                 ((uint)m_abtMsgData[2] << 8) |
-                ((uint)m_abtMsgData[3]));
+                m_abtMsgData[3]);
             }
 
             set
@@ -38,7 +38,7 @@ namespace PriteTix
         {
             get
             {
-                return (ushort)((ushort)(m_abtMsgData[4] << 8) + (ushort)m_abtMsgData[5]);
+                return (ushort)((m_abtMsgData[4] << 8) + m_abtMsgData[5]);
             }
 
             set
@@ -52,7 +52,7 @@ namespace PriteTix
         {
             get
             {
-                return (byte)((byte)(m_abtMsgData[6] & 0x7F));
+                return (byte)(m_abtMsgData[6] & 0x7F);
             }
 
             set
@@ -85,11 +85,11 @@ namespace PriteTix
         {
             get
             {
-                return (byte)((byte)(m_abtMsgData[7]));
+                return m_abtMsgData[7];
             }
             set
             {
-                m_abtMsgData[7] = (byte)(value);
+                m_abtMsgData[7] = value;
             }
         }
 
@@ -121,11 +121,11 @@ namespace PriteTix
         {
             get
             {
-                return (uint)(
+                return (
                     ((uint)m_abtMsgData[10] << 24) |
                     ((uint)m_abtMsgData[11] << 16) |
                     ((uint)m_abtMsgData[12] << 8) |
-                    ((uint)m_abtMsgData[13]));
+                    m_abtMsgData[13]);
             }
 
             set

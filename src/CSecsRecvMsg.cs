@@ -64,7 +64,7 @@ namespace PriteTix
                 //現在情報から、次の情報を読出す
                 bFLen = m_abtMsgData[m_nCurIndex++];
                 nLenBytes = bFLen & 0x3;
-                m_eCurType = CSecsCommon.s_aeItemType[(int)(bFLen >> 2)];
+                m_eCurType = CSecsCommon.s_aeItemType[bFLen >> 2];
                 m_nCurCount = 0;
                 m_nRemainLength--;
 
@@ -85,7 +85,7 @@ namespace PriteTix
                     {
                         return false;
                     }
-                    nLen = (nLen << 8) | (int)m_abtMsgData[m_nCurIndex++];
+                    nLen = (nLen << 8) | m_abtMsgData[m_nCurIndex++];
                 }
 
                 //残長チェック
@@ -96,7 +96,7 @@ namespace PriteTix
 
                 if (m_eCurType == CSecsCommon.ESecsItemType.ITEM_L)
                 {
-                    m_nCurCount = nLen; ;
+                    m_nCurCount = nLen;
                     return true;
                 }
                 else
@@ -104,7 +104,7 @@ namespace PriteTix
                     //Itemのレングスのチェック
                     if ((nLen % GetItemBytes()) == 0)
                     {
-                        m_nCurCount = nLen / (int)GetItemBytes();
+                        m_nCurCount = nLen / GetItemBytes();
                         m_nRemainLength -= nLen;
                         return true;
                     }
@@ -615,14 +615,14 @@ namespace PriteTix
                 {
                     for (int i = 0; i < nLength; i++)
                     {
-                        anData[i] = (UInt16)CSecsCommon.SwapShort(ref m_abtMsgData, m_nCurIndex + (2 * i));
+                        anData[i] = CSecsCommon.SwapShort(ref m_abtMsgData, m_nCurIndex + (2 * i));
                     }
                 }
                 else if (IsItemU1())
                 {
                     for (int i = 0; i < nLength; i++)
                     {
-                        anData[i] = (byte)m_abtMsgData[m_nCurIndex + i];
+                        anData[i] = m_abtMsgData[m_nCurIndex + i];
                     }
                 }
                 else
@@ -651,7 +651,7 @@ namespace PriteTix
                 {
                     for (int i = 0; i < nLength; i++)
                     {
-                        anData[i] = (ulong)CSecsCommon.SwapLong(ref m_abtMsgData, m_nCurIndex + (8 * i));
+                        anData[i] = CSecsCommon.SwapLong(ref m_abtMsgData, m_nCurIndex + (8 * i));
                     }
                 }
                 else if (IsItemU4())
@@ -665,14 +665,14 @@ namespace PriteTix
                 {
                     for (int i = 0; i < nLength; i++)
                     {
-                        anData[i] = (ulong)CSecsCommon.SwapShort(ref m_abtMsgData, m_nCurIndex + (2 * i));
+                        anData[i] = CSecsCommon.SwapShort(ref m_abtMsgData, m_nCurIndex + (2 * i));
                     }
                 }
                 else if (IsItemU1())
                 {
                     for (int i = 0; i < nLength; i++)
                     {
-                        anData[i] = (byte)m_abtMsgData[m_nCurIndex + i];
+                        anData[i] = m_abtMsgData[m_nCurIndex + i];
                     }
                 }
                 else
@@ -748,8 +748,7 @@ namespace PriteTix
         /// <returns></returns>
         public string GetMessageText()
         {
-            SecsAnalyzer SA = new SecsAnalyzer(this);
-            return SA.GetMessageText();
+            return new SecsAnalyzer(this).GetMessageText();
         }
         #endregion
 
